@@ -1,11 +1,11 @@
 using System;
+using System.Buffers;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using Coherent.Vms;
 using Coherent.Vms.Payloads;
 using Coherent.Utilities;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 using Serilog;
@@ -25,7 +25,7 @@ namespace VmsClient.Application
         private ClientAppSettings _clientAppSettings;
         private IApplicationStatus applicationStatus; 
         private string mqttClientId;
-        private readonly MqttFactory mqttFactory;
+        private readonly MqttClientFactory mqttFactory;
         private IMqttClient _mqttClient;
         private const int BufferSize = 1024;
 
@@ -34,7 +34,7 @@ namespace VmsClient.Application
         public VmsMqttClient(VmsSettings vmsSettings)
         {
             _vmsSettings = vmsSettings;
-            mqttFactory = new MqttFactory();
+            mqttFactory = new MqttClientFactory();
         }
 
         /// <summary>
@@ -107,8 +107,8 @@ namespace VmsClient.Application
                 }
                 catch (MQTTnet.Adapter.MqttConnectingFailedException excp)
                 {
-                    logger.Error("Error result code returned from broker {ResultCode}", excp.ResultCode);
-                    applicationStatus.SetVmsConnectionStatus($"Could not connect to VMS server: {excp.ResultCode}", StatusValue.Error );
+                    logger.Error("Error result code returned from broker {ResultCode}", excp.Message);
+                    applicationStatus.SetVmsConnectionStatus($"Could not connect to VMS server: {excp.Message}", StatusValue.Error );
                     await Task.Delay(10000);
                 }
                 catch (Exception exp)
@@ -211,18 +211,18 @@ namespace VmsClient.Application
         /// </summary>
         private async Task HandleErrorMessageFromServer(IMqttClient mqttClient, MqttApplicationMessageReceivedEventArgs e, string clientId)
         {
-            if (e.ApplicationMessage.PayloadSegment.Count > 0)
+            if (e.ApplicationMessage.Payload.Length > 0)
             {
-                var errordata = MqttFunctions.DecodePayload<Error>(e.ApplicationMessage.PayloadSegment.ToArray()); 
+                var errordata = MqttFunctions.DecodePayload<Error>(e.ApplicationMessage.Payload.ToArray()); 
                 switch (errordata.ErrorCode)
                 {
-                    case Error.ErrorCodes.UnAuthorised:
+                    case Error.ErrorCodes.NotAuthorised:
                         applicationStatus.SetTcpConnectionStatus("Not authorised", StatusValue.Error );
                         break;
-                    case Error.ErrorCodes.TcpserverError:
+                    case Error.ErrorCodes.ServerError:
                         applicationStatus.SetTcpConnectionStatus("Server error", StatusValue.Error );
                         break;
-                    case Error.ErrorCodes.TcpserverProtocolError:
+                    case Error.ErrorCodes.ProtocolError:
                         applicationStatus.SetTcpConnectionStatus("Protocol error", StatusValue.Error );
                         break;
                     default:
@@ -239,9 +239,9 @@ namespace VmsClient.Application
         /// </summary>
         private void SendDataToTcpSession(MqttApplicationMessageReceivedEventArgs e)
         {
-            if (e.ApplicationMessage.PayloadSegment.Count > 0)
+            if (e.ApplicationMessage.Payload.Length > 0)
             {
-                var data = MqttFunctions.DecodePayload<Data>(e.ApplicationMessage.PayloadSegment.ToArray()); 
+                var data = MqttFunctions.DecodePayload<Data>(e.ApplicationMessage.Payload.ToArray()); 
                 logger.Information("Data: {data}", data.Bytes.ToDisplayString());
                 // Throws if no listener has been started yet; the exception is caught by the
                 // message handler.

@@ -8,6 +8,7 @@ namespace VmsClient.Application.Enums
         Normal,
         Good,
         Warning,
-        Error
+        Error,
+        Initialising
     }
 }
