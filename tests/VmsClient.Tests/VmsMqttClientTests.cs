@@ -138,19 +138,19 @@ namespace VmsClient.Tests
 
             public void SetTcpConnectionStatus(string status, StatusValue statusValue)
             {
-                lock (gate)
-                {
-                    Tcp = (status, statusValue);
-                    changed.TrySetResult();
-                    changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
-                }
+                Update(() => Tcp = (status, statusValue));
             }
 
             public void SetVmsConnectionStatus(string status, StatusValue statusValue)
             {
+                Update(() => Vms = (status, statusValue));
+            }
+
+            private void Update(Action set)
+            {
                 lock (gate)
                 {
-                    Vms = (status, statusValue);
+                    set();
                     changed.TrySetResult();
                     changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
                 }
