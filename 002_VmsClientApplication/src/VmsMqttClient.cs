@@ -57,9 +57,17 @@ namespace VmsClient.Application
             await ConfigureMqttClient(_mqttClient);
             await SubscribeToTopics(_mqttClient);
 
-            // Not awaited, so StartAsync returns before the publish completes and a publish
-            // failure is not observed here.
-            PublishOnlineMessageToServer(_mqttClient, mqttClientId);
+            // A failed online publish is shown, as the client would otherwise wait for an
+            // onlineack that never comes.
+            try
+            {
+                await PublishOnlineMessageToServer(_mqttClient, mqttClientId);
+            }
+            catch (Exception exp)
+            {
+                logger.Error(exp, "Error publishing online message");
+                applicationStatus.SetVmsConnectionStatus($"Could not connect to VMS server: {exp.Message}", StatusValue.Error );
+            }
 
         }
 
@@ -177,7 +185,12 @@ namespace VmsClient.Application
                                     applicationStatus.SetVmsConnectionStatus("Ready", StatusValue.Good );
                                 },
                                 onReceived: (byte[] data) => {
-                                    PublishDataMessageToServer(mqttClient, clientId, data);
+                                    // Not awaited on the TCP thread; a failed publish is logged
+                                    // and shown, not lost silently.
+                                    PublishDataMessageToServer(mqttClient, clientId, data).ContinueWith(t => {
+                                        logger.Error(t.Exception, "Error publishing data message");
+                                        applicationStatus.SetVmsConnectionStatus($"Error sending data to VMS server: {t.Exception.InnerException.Message}", StatusValue.Error );
+                                    }, TaskContinuationOptions.OnlyOnFaulted);
                                 });
                             applicationStatus.SetTcpConnectionStatus($"Listening on port {_clientAppSettings.TcpListeningPort}", StatusValue.Normal ); 
                         }
