@@ -134,14 +134,14 @@ namespace VmsClient.Application
         /// </summary>
         private async Task SubscribeToTopics(IMqttClient mqttClient)
         {
-            var response = mqttFactory.CreateSubscribeOptionsBuilder()
+            var subscribeOptions = mqttFactory.CreateSubscribeOptionsBuilder()
                 .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/onlineack").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
                 .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/openack").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
                 .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/data").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
                 .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/error").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
                 .Build();
 
-            await mqttClient.SubscribeAsync(response);
+            await mqttClient.SubscribeAsync(subscribeOptions);
         }
         /// <summary>
         /// The action is taken from the topic's final segment; unknown segments fall through the

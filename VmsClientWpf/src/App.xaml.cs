@@ -54,11 +54,11 @@ public partial class App : System.Windows.Application
             loggingSettings = new LoggingSettings();
         }
 
-        var appClientAppSettings = configuration.GetSection("ClientAppSettings").Get<ClientAppSettings>() ?? new ClientAppSettings();
+        var clientAppSettings = configuration.GetSection("ClientAppSettings").Get<ClientAppSettings>() ?? new ClientAppSettings();
 
 
         services.AddSingleton(settings);
-        services.AddSingleton(appClientAppSettings);
+        services.AddSingleton(clientAppSettings);
         services.AddSingleton<VmsMqttClient, VmsMqttClient>();
 
         // Must run before BuildServiceProvider, because it registers the logger.

@@ -42,10 +42,10 @@ namespace VmsClient.Application.SerialTcpServer
         private readonly Action onDisconnected;
         private readonly Action<byte[]> onReceived;
 
-        public TcpListener(int port, Action onConnected, Action onDisonnected, Action<byte[]> onReceived) : base(IPAddress.Any, port)
+        public TcpListener(int port, Action onConnected, Action onDisconnected, Action<byte[]> onReceived) : base(IPAddress.Any, port)
         {
             this.onConnected = onConnected;
-            this.onDisconnected = onDisonnected;
+            this.onDisconnected = onDisconnected;
             this.onReceived = onReceived;
 
             logger.Information("TCP listener created on port {Port}", port);
