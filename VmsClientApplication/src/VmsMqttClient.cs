@@ -135,10 +135,10 @@ namespace VmsClient.Application
         private async Task SubscribeToTopics(IMqttClient mqttClient)
         {
             var subscribeOptions = mqttFactory.CreateSubscribeOptionsBuilder()
-                .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/onlineack").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
-                .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/openack").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
-                .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/data").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
-                .WithTopicFilter(f => { f.WithTopic($"VMS/v1/server/{mqttClientId}/error").WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
+                .WithTopicFilter(f => { f.WithTopic(Topics.BuildOnlineAck(mqttClientId)).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
+                .WithTopicFilter(f => { f.WithTopic(Topics.BuildOpenAck(mqttClientId)).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
+                .WithTopicFilter(f => { f.WithTopic(Topics.BuildDataFromServer(mqttClientId)).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
+                .WithTopicFilter(f => { f.WithTopic(Topics.BuildError(mqttClientId)).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce); })
                 .Build();
 
             await mqttClient.SubscribeAsync(subscribeOptions);
@@ -164,7 +164,7 @@ namespace VmsClient.Application
                 {
                     // Each onlineack creates and starts a new listener, replacing the reference to
                     // any earlier one.
-                    case "onlineack":
+                    case Topics.OnlineAckMessage:
                         logger.Information("Session Online acknowledged");
                         applicationStatus.SetVmsConnectionStatus("Ready", StatusValue.Good );
                         // A bind failure, such as the port already in use, is shown on the TCP
@@ -198,15 +198,15 @@ namespace VmsClient.Application
                             applicationStatus.SetTcpConnectionStatus($"Error listening on port {_clientAppSettings.TcpListeningPort}: {excp.Message}", StatusValue.Error ); 
                         }
                     break;
-                    case "openack":
+                    case Topics.OpenAckMessage:
                         logger.Information("Session open acknowledged");
                         applicationStatus.SetVmsConnectionStatus("Active", StatusValue.Good );
                     break;
-                    case "data":
+                    case Topics.DataMessage:
                         logger.Information("Data received");
                         SendDataToTcpSession(e);
                     break;
-                    case "error":
+                    case Topics.ErrorMessage:
                         logger.Information("Error received from by client "  + clientId);
                         await HandleErrorMessageFromServer(mqttClient, e, clientId);
                     break;
